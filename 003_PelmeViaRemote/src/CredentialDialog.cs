@@ -141,7 +141,7 @@ namespace PelmeVia.Remote
 				// Editing works on a clone, so the source profile stays untouched when the dialog
 				// is cancelled. The clone carries the secret, so saving keeps the password unless
 				// it is edited.
-				Result = source.Clone(revealSecret: true);
+				Result = source.Clone(includeSecret: true);
 			}
 		}
 

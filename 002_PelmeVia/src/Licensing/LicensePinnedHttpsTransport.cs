@@ -446,7 +446,7 @@ namespace PelmeVia.Licensing
             protected override System.Collections.Generic.IList<ServerName> GetSniServerNames()
             {
                 return new List<ServerName> {
-                    new ServerName(ServerName.NameType.host_name,
+                    new ServerName(NameType.host_name,
                                    Encoding.ASCII.GetBytes(host))
                 };
             }

@@ -7,9 +7,108 @@
  */
 using System;
 using System.Drawing;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
+using PelmeVia.Licensing;
 
 namespace PelmeVia.Remote {
+    #region UI helpers
+
+    internal static class Ui
+    {
+        public static void ApplyWindowIcon(Form form)
+        {
+            try
+            {
+                using (Icon icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath))
+                {
+                    // The icon is cloned because the extracted one is disposed when the using
+                    // block ends.
+                    if (icon != null) form.Icon = (Icon)icon.Clone();
+                }
+            }
+            catch { }
+        }
+
+        public static Image LoadLogo()
+        {
+            try
+            {
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(Ui), "Logo.png"))
+                {
+                    if (stream == null) return null;
+                    using (Image image = Image.FromStream(stream))
+                    {
+                        // Copies into a new Bitmap because an image read with FromStream needs its
+                        // stream kept open. Both the stream and the first image are disposed here.
+                        return new Bitmap(image);
+                    }
+                }
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public static Label Label(string text, int left, int top, int width)
+        {
+            // Shifted down 4 pixels so the label text lines up with a text box placed at the same
+            // top.
+            return new Label { Text = LanguageManager.T(text), Left = left, Top = top + 4, Width = width, AutoEllipsis = true };
+        }
+
+        public static Button Button(string text, int left, int top, int width, EventHandler click)
+        {
+            Button b = new Button { Text = LanguageManager.T(text), Left = left, Top = top, Width = width, Height = 28 };
+            if (click != null) b.Click += click;
+            return b;
+        }
+
+        public static void EnableMinimizeWithOwner(Form form)
+        {
+            form.MinimizeBox = true;
+            form.ShowInTaskbar = true;
+            // Records whether this dialog minimized the owner, so that restoring the dialog only
+            // brings back an owner it hid itself. An owner the user minimized separately stays
+            // minimized.
+            bool ownerMinimizedByDialog = false;
+            FormWindowState ownerState = FormWindowState.Normal;
+            form.Resize += delegate
+            {
+                Form owner = form.Owner;
+                if (owner == null || owner.IsDisposed) return;
+                if (form.WindowState == FormWindowState.Minimized)
+                {
+                    if (owner.WindowState != FormWindowState.Minimized)
+                    {
+                        ownerState = owner.WindowState;
+                        owner.WindowState = FormWindowState.Minimized;
+                        ownerMinimizedByDialog = true;
+                    }
+                }
+                else if (ownerMinimizedByDialog && owner.WindowState == FormWindowState.Minimized)
+                {
+                    // If the saved state were Minimized, restoring to it would keep the owner
+                    // hidden, so Normal is used instead.
+                    owner.WindowState = ownerState == FormWindowState.Minimized ? FormWindowState.Normal : ownerState;
+                    ownerMinimizedByDialog = false;
+                }
+            };
+        }
+
+        public static void Error(IWin32Window owner, Exception exception)
+        {
+            // An UnauthorizedAccessException is shown as a wrong-password or tampered-file message
+            // instead of the exception's own text.
+            string message = exception is UnauthorizedAccessException ? "Неверный пароль либо защищённый файл был изменён." : exception.Message;
+            MessageBox.Show(owner, LanguageManager.Translate(message), "PelmeVia Remote", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
+
+    #endregion
+
 internal sealed class AccessModeDialog : Form {
  private readonly RadioButton _local;
  public bool LocalMode { get { return _local.Checked; } }

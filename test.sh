@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds the four programs and the tests, then runs the tests with Mono under Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build tests/PelmeVia.Tests/PelmeVia.Tests.csproj -c Release -nologo -v q
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+out=tests/PelmeVia.Tests/bin/Release
+status=0
+xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" "$out/PelmeVia.Tests.dll" -noshadow -parallel none -xml "$out/results.xml" "$@" || status=$?
+python3 - "$out/results.xml" <<'PY' || true
+import sys, xml.etree.ElementTree as ET
+a = ET.parse(sys.argv[1]).getroot().find('assembly')
+print('%s passed, %s failed, %s skipped' % (a.get('passed'), a.get('failed'), a.get('skipped')))
+PY
+exit $status
