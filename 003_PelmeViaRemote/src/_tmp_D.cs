@@ -2,5 +2,4 @@
 using System; using System.Collections.Generic; using System.Windows.Forms;
 namespace PelmeVia.Remote {
 class WireGuardProfilesDialog : Form { public WireGuardProfilesDialog(VaultDocument d, Func<bool> save, Func<IWin32Window,bool> auth){} }
-static class UserInstallerBundleService{ public static void Export(IList<ConnectionEntry> c, IList<WireGuardProfile> w, bool inc, string pw, string path){ throw new NotImplementedException(); } }
 }
