@@ -33,7 +33,6 @@ namespace PelmeVia.Remote.UpdateSetup {
     /// Returns the package's files as (path relative to the program folder, content), in archive order.
     /// </summary>
     internal static List<KeyValuePair<string,byte[]>> LoadPackage(string path,string sha256,string edition){
-      if(edition!="user" && edition!="admin") throw new ArgumentException("Неверная редакция программы.");
       byte[] package=File.ReadAllBytes(path); string actual;
       using(SHA256 hash=SHA256.Create()) actual=BitConverter.ToString(hash.ComputeHash(package)).Replace("-","");
       if(string.IsNullOrEmpty(sha256) || !string.Equals(actual,sha256.Trim(),StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Контрольная сумма пакета не совпадает. Скачай обновление заново.");
@@ -67,7 +66,7 @@ namespace PelmeVia.Remote.UpdateSetup {
         progress("Подготовка файлов…");
         foreach(KeyValuePair<string,byte[]> file in files){
           string target=Path.Combine(destination,file.Key);
-          for(string folder=Path.GetDirectoryName(target);!Directory.Exists(folder);folder=Path.GetDirectoryName(folder)) createdFolders.Insert(0,folder);
+          for(string folder=Path.GetDirectoryName(target);folder!=null && !Directory.Exists(folder);folder=Path.GetDirectoryName(folder)) createdFolders.Insert(0,folder);
           Directory.CreateDirectory(Path.GetDirectoryName(target));
           var step=new Step{Target=target,Temp=target+".update-new-"+Guid.NewGuid().ToString("N"),Backup=target+".update-old-"+Guid.NewGuid().ToString("N")}; steps.Add(step);
           using(var stream=new FileStream(step.Temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ stream.Write(file.Value,0,file.Value.Length); stream.Flush(true); }
@@ -79,12 +78,13 @@ namespace PelmeVia.Remote.UpdateSetup {
           File.Move(step.Temp,step.Target); step.Placed=true;
         }
       }catch(Exception error){
-        Log("rollback",error); progress("Откат изменений…");
+        progress("Откат изменений…");
         var failures=new List<string>();
         for(int i=steps.Count-1;i>=0;i--){ Step step=steps[i];
           try{ if(File.Exists(step.Temp)) File.Delete(step.Temp); if(step.Placed) File.Delete(step.Target); if(step.Existed) File.Move(step.Backup,step.Target); }catch{ failures.Add(step.Existed?step.Backup:step.Target); } }
         for(int i=createdFolders.Count-1;i>=0;i--) try{ Directory.Delete(createdFolders[i]); }catch{}
-        if(failures.Count>0) throw new InvalidOperationException("Не удалось полностью откатить обновление. Сохрани резервные файлы и обратись в поддержку: "+string.Join("; ",failures.ToArray()),error);
+        string kept=string.Join("; ",failures.ToArray()); Write("rolled back"+(kept.Length>0?", kept: "+kept:""));
+        if(kept.Length>0) throw new InvalidOperationException("Не удалось полностью откатить обновление. Сохрани резервные файлы и обратись в поддержку: "+kept,error);
         throw;
       }
       // The update is in place; a backup that cannot be removed now is only a leftover file.
