@@ -113,7 +113,7 @@ namespace PelmeVia.Remote.UserSetup
                 string setup=Application.ExecutablePath;
                 // Control values are copied into locals before the first await, so the worker
                 // delegates below never read controls off the UI thread.
-                string destination=_folder.Text,package=_package.Text,existing=_existing.Text,newPassword=_new.Text;
+                string destination=_folder.Text.Trim(),package=_package.Text,existing=_existing.Text,newPassword=_new.Text;
                 bool local=_local.Checked;
                 bool launch=_launch.Checked; var engine=new SetupEngine();
                 LogEvent("package-read","started");
