@@ -191,9 +191,9 @@ namespace PelmeVia.Remote
             {
                 button.FlatStyle = FlatStyle.Flat;
                 button.FlatAppearance.BorderColor = Color.FromArgb(155, 181, 201);
-                button.BackColor = button.Text == "Подключиться" ? Color.FromArgb(18, 66, 103) : Color.White;
-                button.ForeColor = button.Text == "Подключиться" ? Color.White : Color.FromArgb(18, 66, 103);
-                button.FlatAppearance.MouseOverBackColor = button.Text == "Подключиться"
+                button.BackColor = button.Text == LanguageManager.T("Подключиться") ? Color.FromArgb(18, 66, 103) : Color.White;
+                button.ForeColor = button.Text == LanguageManager.T("Подключиться") ? Color.White : Color.FromArgb(18, 66, 103);
+                button.FlatAppearance.MouseOverBackColor = button.Text == LanguageManager.T("Подключиться")
                     ? Color.FromArgb(28, 89, 130) : Color.FromArgb(220, 239, 247);
             }
             var connectionMenu = new ContextMenuStrip();
