@@ -253,6 +253,8 @@ namespace PelmeVia.Remote
             try { using (var service = new ServiceController(serviceName)) return service.Status; }
             catch (InvalidOperationException) { return null; }
             catch (System.ComponentModel.Win32Exception) { return null; }
+            // Mono has no service control; there the status cannot be queried either.
+            catch (NotImplementedException) { return null; }
         }
 
         /// <summary>

@@ -32,12 +32,14 @@ namespace PelmeVia.Remote
                 document.Settings.CredentialLifetimeSeconds = 20;
             string[] defaultColumns = new string[] { "name", "server", "port", "group", "profile", "wireguard" };
             // The order must be a permutation of the six known column keys, compared
-            // case-insensitively. Any missing, extra or repeated key resets the whole order, for
+            // case-insensitively, plus at most one "session" key (the Admin edition's seventh
+            // column) at any place. Any missing, extra or repeated key resets the whole order, for
             // example a list of six that holds "name" twice.
-            if (document.Settings.ConnectionColumnOrder == null ||
-                document.Settings.ConnectionColumnOrder.Count != defaultColumns.Length ||
-                document.Settings.ConnectionColumnOrder.Distinct(StringComparer.OrdinalIgnoreCase).Count() != defaultColumns.Length ||
-                document.Settings.ConnectionColumnOrder.Any(value => !defaultColumns.Contains(value, StringComparer.OrdinalIgnoreCase)))
+            List<string> columnKeys = document.Settings.ConnectionColumnOrder == null ? null : document.Settings.ConnectionColumnOrder.Where(value => !string.Equals(value, "session", StringComparison.OrdinalIgnoreCase)).ToList();
+            if (columnKeys == null || document.Settings.ConnectionColumnOrder.Count > columnKeys.Count + 1 ||
+                columnKeys.Count != defaultColumns.Length ||
+                columnKeys.Distinct(StringComparer.OrdinalIgnoreCase).Count() != defaultColumns.Length ||
+                columnKeys.Any(value => !defaultColumns.Contains(value, StringComparer.OrdinalIgnoreCase)))
             {
                 document.Settings.ConnectionColumnOrder = new List<string>(defaultColumns);
             }

@@ -13,7 +13,7 @@ namespace PelmeVia.Remote
         readonly string _dataFolder;
         readonly string _path;
 
-        public VaultStore() : this("PelmeViaRemote.User.vault") { }
+        public VaultStore() : this(AppInfo.VaultFileName) { }
         public VaultStore(string fileName) : this(fileName, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data")) { }
 
         internal VaultStore(string fileName, string dataFolder)
