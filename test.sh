@@ -3,6 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+bash stubs/seed-machine-guid.sh >/dev/null  # the Windows machine id that local vault mode needs
 dotnet build tests/PelmeVia.Tests/PelmeVia.Tests.csproj -c Release -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=tests/PelmeVia.Tests/bin/Release

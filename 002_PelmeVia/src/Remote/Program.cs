@@ -12,9 +12,155 @@ namespace PelmeVia.Remote
 {
     internal static class Program
     {
+        /// <summary>
+        /// Passed by the sign-in start entry that the update wizard creates: the window opens, but
+        /// no connection starts by itself.
+        /// </summary>
+        private const string WindowsStartupArgument = "--windows-startup";
+
         [STAThread]
         private static void Main(string[] args)
         {
+            // Helper mode: the app is started with "--cleanup-rdp a b seconds" and exits after
+            // cleanup, without the single-instance check or the update check. A delay that fails
+            // to parse falls back to 20 seconds.
+            if (args.Length == 4 && string.Equals(args[0], "--cleanup-rdp", StringComparison.OrdinalIgnoreCase))
+            {
+                int delaySeconds;
+                if (!int.TryParse(args[3], out delaySeconds)) delaySeconds = 20;
+                CredentialService.CleanupAfterDelay(args[1], args[2], delaySeconds);
+                return;
+            }
+            bool windowsStartup = args.Any(a => string.Equals(a, WindowsStartupArgument, StringComparison.OrdinalIgnoreCase));
+            bool createdNew;
+            // The mutex is per session (Local\), so another user on the same machine can run their
+            // own instance.
+            using (System.Threading.Mutex instanceMutex = new System.Threading.Mutex(true, AppInfo.MutexName, out createdNew))
+            using (FileStream instanceLock = MonoInstanceLock(ref createdNew))
+            {
+                if (!createdNew)
+                {
+                    MessageBox.Show(LanguageManager.Translate("PelmeVia Remote User уже запущен."), AppInfo.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                LanguageManager.Initialize();
+                // The free edition has no activation: only the update check runs, in the
+                // background, and its failures never stop the start.
+                LicenseGate.CheckFreeUpdates("pelmevia-remote", "PelmeVia Remote User", "user");
+                try
+                {
+                    // Runs before the vault is opened.
+                    CredentialService.RecoverAbandonedBackups();
+                    VaultStore store = new VaultStore();
+                    string password;
+                    VaultDocument document = OpenVault(store, out password);
+                    if (document == null) return;
+                    Application.Run(new MainForm(store, document, password, windowsStartup));
+                }
+                catch (Exception exc) { Ui.Error(null, exc); }
+                // Keeps the mutex alive until the form closes, so the GC cannot collect it while
+                // the app runs.
+                GC.KeepAlive(instanceMutex);
+            }
+        }
+
+        /// <summary>
+        /// Mono keeps named mutexes inside one process, so there a locked file in the user's
+        /// folder refuses a second instance instead. Returns null on .NET, where the mutex alone
+        /// decides.
+        /// </summary>
+        private static FileStream MonoInstanceLock(ref bool createdNew)
+        {
+            if (!createdNew || Type.GetType("Mono.Runtime") == null) return null;
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelmeVia", "Remote");
+            Directory.CreateDirectory(folder);
+            FileStream file = new FileStream(Path.Combine(folder, "PelmeVia.Remote.User.Application.v1.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            try { file.Lock(0, 1); return file; }
+            catch (IOException) { file.Dispose(); createdNew = false; return null; }
+        }
+
+        /// <summary>
+        /// Creates the vault on first run, opens a local one without a prompt, or asks for the
+        /// password of a portable one. Returns null when the user cancels.
+        /// </summary>
+        internal static VaultDocument OpenVault(VaultStore store, out string password)
+        {
+            bool restored = false;
+            VaultDocument document;
+            if (!store.Exists) return CreateVault(store, out password);
+            // A local vault keeps its own password inside the Windows-protected wrapper.
+            if (store.IsLocalMode) document = store.LoadLocal(out password, out restored);
+            else document = Unlock(store, out password, out restored);
+            if (restored)
+                MessageBox.Show(LanguageManager.Translate("Основной файл повреждён; открыта зашифрованная резервная копия."), AppInfo.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return document;
+        }
+
+        /// <summary>
+        /// First run: the user chooses the sign-in mode, and an empty vault is saved right away so
+        /// later runs open it. Returns null on cancel.
+        /// </summary>
+        private static VaultDocument CreateVault(VaultStore store, out string password)
+        {
+            password = null;
+            bool localMode;
+            using (AccessModeDialog mode = new AccessModeDialog(false))
+            {
+                mode.StartPosition = FormStartPosition.CenterScreen;
+                if (mode.ShowDialog() != DialogResult.OK) return null;
+                localMode = mode.LocalMode;
+            }
+            VaultDocument document = new VaultDocument();
+            if (localMode)
+            {
+                password = LocalVaultProtection.NewPassword();
+                store.SaveLocal(document, password);
+                return document;
+            }
+            using (PasswordDialog dialog = PasswordDialog.CreateMasterPassword())
+            {
+                if (dialog.ShowDialog() != DialogResult.OK) return null;
+                password = dialog.PasswordValue;
+            }
+            store.Save(document, password);
+            return document;
+        }
+
+        /// <summary>
+        /// Asks again until the vault opens or the user cancels; returns null on cancel.
+        /// </summary>
+        private static VaultDocument Unlock(VaultStore store, out string password, out bool restored)
+        {
+            password = null;
+            restored = false;
+            int attempts = 0;
+            for (;;)
+            {
+                using (PasswordDialog dialog = PasswordDialog.Unlock())
+                {
+                    if (dialog.ShowDialog() != DialogResult.OK) return null;
+                    try
+                    {
+                        VaultDocument document = store.Load(dialog.PasswordValue, out restored);
+                        password = dialog.PasswordValue;
+                        return document;
+                    }
+                    catch (Exception exc)
+                    {
+                        attempts++;
+                        Ui.Error(null, exc);
+                        if (attempts >= 3)
+                        {
+                            // The delay starts at the third failure: 2 s, then 4, 8, 16, and 30 s
+                            // from then on.
+                            int delay = Math.Min(30, 1 << Math.Min(5, attempts - 2));
+                            System.Threading.Thread.Sleep(delay * 1000);
+                        }
+                    }
+                }
+            }
         }
     }
 
