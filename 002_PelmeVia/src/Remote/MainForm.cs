@@ -169,8 +169,9 @@ namespace PelmeVia.Remote {
           _connections.BorderStyle = BorderStyle.FixedSingle;
           _connections.Scrollable = false;
           // Reading Handle forces the list handle to exist so later selection and SendMessage
-          // calls on it work while it is hidden.
-          if (!_connections.IsHandleCreated) _ = _connections.Handle;
+          // calls on it work while it is hidden. The form's handle comes first: a list handle made
+          // before it (the tile chosen in the constructor) is never shown again under Mono.
+          if (!_connections.IsHandleCreated) { _ = Handle; _ = _connections.Handle; }
           _desktopConnectionIcon.Visible = true;
           _desktopConnectionIcon.BringToFront();
           UpdateDesktopConnectionIcon();
