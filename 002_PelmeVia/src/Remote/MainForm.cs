@@ -929,48 +929,16 @@ namespace PelmeVia.Remote {
 
 
     /// <summary>
-    /// Merges a package. Tunnels with an equal id are replaced, and new ones get a " (2)", " (3)" …
-    /// suffix until the name is unique. Connections are added, or replaced while keeping local
-    /// preferences. If saving fails, both lists return to deep copies taken beforehand.
+    /// Merges a package (ProfilePackageService.Merge). If saving fails, both lists return to deep
+    /// copies taken beforehand.
     /// </summary>
     private void ImportTransfer(TransferDocument transfer) {
       var oldConnections = _document.Connections.Select(
         c => c.Clone(true)).ToList();
       var oldWireGuardProfiles = _document.WireGuardProfiles.Select(
         profile => profile.Clone(true)).ToList();
-      int imported = 0;
-      foreach (var incomingProfile in transfer.WireGuardProfiles) {
-        var profile = incomingProfile.Clone(true);
-        var existingProfile = _document.WireGuardProfiles.FirstOrDefault(
-          item => string.Equals(
-            item.Id,
-            profile.Id,
-            StringComparison.OrdinalIgnoreCase));
-        if (existingProfile != null) {
-          _document.WireGuardProfiles[
-            _document.WireGuardProfiles.IndexOf(existingProfile)] = profile;
-          continue;
-        }
-        var baseName = profile.Name;
-        var copy = 2;
-        while (_document.WireGuardProfiles.Any(
-          item => string.Equals(item.Name, profile.Name,
-            StringComparison.CurrentCultureIgnoreCase)))
-          profile.Name = baseName + " (" + copy++ + ")";
-        _document.WireGuardProfiles.Add(profile);
-      }
-      foreach (var incoming in transfer.Connections) {
-        var existing = _document.Connections.FirstOrDefault(
-          c => ProfilePackageService.MatchesIssuedProfile(c, incoming));
-        if (existing == null) {
-          _document.Connections.Add(incoming.Clone(true));
-          imported++;
-        } else {
-          _document.Connections[_document.Connections.IndexOf(existing)] =
-            ProfilePackageService.PreserveLocalPreferences(existing, incoming);
-          imported++;
-        }
-      }
+      ProfilePackageService.Merge(_document, transfer);
+      int imported = transfer.Connections.Count;
       if (!Save()) {
         _document.Connections = oldConnections;
         _document.WireGuardProfiles = oldWireGuardProfiles;

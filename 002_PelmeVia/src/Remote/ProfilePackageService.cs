@@ -29,6 +29,36 @@ namespace PelmeVia.Remote
                 string.Equals(existing.Id, incoming.Id, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// Merges a package into the vault, for the User edition's import and the user installer.
+        /// Tunnels with an equal id are replaced, and new ones get a " (2)", " (3)" … suffix until
+        /// the name is unique. Connections are added, or replaced while keeping local preferences.
+        /// </summary>
+        public static void Merge(VaultDocument document, TransferDocument transfer)
+        {
+            foreach (WireGuardProfile incomingProfile in transfer.WireGuardProfiles)
+            {
+                WireGuardProfile profile = incomingProfile.Clone(true);
+                int index = document.WireGuardProfiles.FindIndex(item => string.Equals(item.Id, profile.Id, StringComparison.OrdinalIgnoreCase));
+                if (index >= 0)
+                {
+                    document.WireGuardProfiles[index] = profile;
+                    continue;
+                }
+                string baseName = profile.Name;
+                int copy = 2;
+                while (document.WireGuardProfiles.Any(item => string.Equals(item.Name, profile.Name, StringComparison.CurrentCultureIgnoreCase)))
+                    profile.Name = baseName + " (" + copy++ + ")";
+                document.WireGuardProfiles.Add(profile);
+            }
+            foreach (ConnectionEntry incoming in transfer.Connections)
+            {
+                int index = document.Connections.FindIndex(c => MatchesIssuedProfile(c, incoming));
+                if (index < 0) document.Connections.Add(incoming.Clone(true));
+                else document.Connections[index] = PreserveLocalPreferences(document.Connections[index], incoming);
+            }
+        }
+
         /// <summary>Создаёт обновлённую копию импортированного профиля с сохранением локального
         /// состояния пользователя и без участия графического интерфейса.</summary>
         public static ConnectionEntry PreserveLocalPreferences(ConnectionEntry existing, ConnectionEntry incoming)

@@ -10,7 +10,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 
@@ -84,7 +83,7 @@ namespace PelmeVia.Remote.UserSetup
             if(!existing){document=new VaultDocument();password=local?LocalVaultProtection.NewPassword():newPassword;}
             else if(local)document=store.LoadLocal(out password,out recovered);
             else{document=store.Load(existingVaultPassword,out recovered);password=existingVaultPassword;}
-            Merge(document,transfer);
+            ProfilePackageService.Merge(document,transfer);
             byte[] vault=SealVault(document,password,local);
             try
             {
@@ -120,30 +119,6 @@ namespace PelmeVia.Remote.UserSetup
             progress("Настраивается запуск при входе в Windows...");
             try{using(RegistryKey key=Registry.CurrentUser.CreateSubKey(RunKey))key.SetValue(RunValue,"\""+Path.Combine(destination,UserExecutable)+"\" "+StartupFlag);return string.Empty;}
             catch(Exception error){RemoteOperationLog.Write("startup-entry","failed",error);return "Установка завершена, но запуск при входе в Windows не настроен: "+error.Message;}
-        }
-
-        /// <summary>
-        /// Merges as the User edition's import does: tunnels with an equal id are replaced, new ones
-        /// get " (2)", " (3)" … until the name is unique; connections are added, or replaced while
-        /// keeping the local name and favourite.
-        /// </summary>
-        private static void Merge(VaultDocument document,TransferDocument transfer)
-        {
-            foreach(WireGuardProfile incoming in transfer.WireGuardProfiles)
-            {
-                WireGuardProfile profile=incoming.Clone(true);
-                int index=document.WireGuardProfiles.FindIndex(item=>string.Equals(item.Id,profile.Id,StringComparison.OrdinalIgnoreCase));
-                if(index>=0){document.WireGuardProfiles[index]=profile;continue;}
-                string baseName=profile.Name; int copy=2;
-                while(document.WireGuardProfiles.Any(item=>string.Equals(item.Name,profile.Name,StringComparison.CurrentCultureIgnoreCase)))profile.Name=baseName+" ("+copy++ +")";
-                document.WireGuardProfiles.Add(profile);
-            }
-            foreach(ConnectionEntry incoming in transfer.Connections)
-            {
-                int index=document.Connections.FindIndex(item=>ProfilePackageService.MatchesIssuedProfile(item,incoming));
-                if(index<0)document.Connections.Add(incoming.Clone(true));
-                else document.Connections[index]=ProfilePackageService.PreserveLocalPreferences(document.Connections[index],incoming);
-            }
         }
 
         /// <summary>
