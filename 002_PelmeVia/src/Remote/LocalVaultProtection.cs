@@ -188,7 +188,7 @@ namespace PelmeVia.Remote
         /// Keeps only letters, digits, '_' and '-', capped at 200 characters. An input such as "a
         /// b\r\n" becomes "ab", and an empty result becomes "Unknown".
         /// </summary>
-        private static string SafeLogPart(string value)
+        internal static string SafeLogPart(string value)
         {
             if (string.IsNullOrEmpty(value)) return "Unknown";
             StringBuilder builder = new StringBuilder();

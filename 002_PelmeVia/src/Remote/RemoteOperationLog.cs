@@ -24,7 +24,7 @@ namespace PelmeVia.Remote
         {
             try
             {
-                string line = DateTime.UtcNow.ToString("o") + " " + Safe(operation) + " " + Safe(result) +
+                string line = DateTime.UtcNow.ToString("o") + " " + LocalVaultProtection.SafeLogPart(operation) + " " + LocalVaultProtection.SafeLogPart(result) +
                     (error == null ? string.Empty : " " + error.GetType().Name + " 0x" + error.HResult.ToString("X8")) + "\r\n";
                 lock (Sync)
                 {
@@ -56,15 +56,6 @@ namespace PelmeVia.Remote
             if (recent.Count > ReportEntries) recent.RemoveRange(0, recent.Count - ReportEntries);
             foreach (string line in recent) report.AppendLine(line);
             File.WriteAllText(path, report.ToString(), Encoding.UTF8);
-        }
-
-        /// <summary>Keeps letters, digits, '_', '-' and '.', capped at 80 characters.</summary>
-        static string Safe(string value)
-        {
-            var text = new StringBuilder();
-            foreach (char c in value ?? string.Empty)
-                if ((char.IsLetterOrDigit(c) || c == '_' || c == '-' || c == '.') && text.Length < 80) text.Append(c);
-            return text.Length == 0 ? "unknown" : text.ToString();
         }
     }
 }
