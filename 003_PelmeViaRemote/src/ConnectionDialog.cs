@@ -278,9 +278,10 @@ namespace PelmeVia.Remote
                 if (!existingDrives.Contains(root))
                     _driveList.Items.Add(new DriveChoice(root, root + "  (нет на этом ПК)"), true);
             }
-            // "Redirect drives" with no explicit list means all drives, so every listed drive
-            // starts checked. Once the user saves, these checks become an explicit list.
-            if (options.RedirectDrives && savedDrives.Count == 0)
+            // "Redirect drives" with no explicit list and no later-connected drives means all
+            // drives, so every listed drive starts checked. Once the user saves, these checks
+            // become an explicit list.
+            if (options.RedirectDrives && savedDrives.Count == 0 && !options.RedirectDynamicDrives)
             {
                 for (int index = 0; index < _driveList.Items.Count; index++)
                     _driveList.SetItemChecked(index, true);
@@ -431,7 +432,7 @@ namespace PelmeVia.Remote
                 _working.Options.RedirectDynamicDevices = _dynamicDevices.Checked;
                 // The explicit list is rebuilt from the checked items only. Unchecking every drive
                 // therefore stores an empty list, which LoadValues reads back as all drives while
-                // RedirectDrives is on.
+                // RedirectDrives is on and later-connected drives are off.
                 _working.Options.RedirectedDrives.Clear();
                 foreach (object item in _driveList.CheckedItems)
                     _working.Options.RedirectedDrives.Add(((DriveChoice)item).Root);

@@ -1566,6 +1566,9 @@ namespace PelmeVia.Remote
         {
             if (LocalUserMode) return;
             if (_locking || _autoLockPending || IsDisposed) return;
+            // While a dialog is open the lock waits for it to close: its save needs the password
+            // that the lock clears.
+            if (Application.OpenForms.Cast<Form>().Any(form => form.Modal)) return;
             bool active = ActiveForm == this && WindowState != FormWindowState.Minimized;
             if (!ShouldDeferAutoLock(WindowState, active)) { LockApplication(); return; }
 

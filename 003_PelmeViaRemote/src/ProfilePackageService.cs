@@ -28,8 +28,9 @@ namespace PelmeVia.Remote
         }
 
         /// <summary>
-        /// Takes the incoming profile's content but keeps the local id, name and favourite flag, so
-        /// an update lands on the same local entry under the user's chosen name.
+        /// Takes the incoming profile's content but keeps the local id, name, favourite flag,
+        /// description and tree placement, so an update lands on the same local entry under the
+        /// user's chosen name.
         /// </summary>
         public static ConnectionEntry PreserveLocalPreferences(ConnectionEntry existing, ConnectionEntry incoming)
         {
@@ -44,9 +45,9 @@ namespace PelmeVia.Remote
             updated.Name = existing.Name;
             updated.IsFavorite = existing.IsFavorite;
             // Description and tree placement stay local and are not carried over from the package.
-            updated.Description = null;
-            updated.ParentConnectionId = null;
-            updated.ChildrenExpanded = false;
+            updated.Description = existing.Description;
+            updated.ParentConnectionId = existing.ParentConnectionId;
+            updated.ChildrenExpanded = existing.ChildrenExpanded;
             return updated;
         }
 

@@ -42,7 +42,7 @@ namespace PelmeVia.Remote
         {
             // ProgramW6432 is read separately because a 32-bit process gets the x86 folder from
             // SpecialFolder.ProgramFiles; when the variable is unset the candidate becomes a
-            // relative path.
+            // relative path, which is skipped so that nothing is taken from the working directory.
             string[] candidates = new[]
             {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WireGuard", "wireguard.exe"),
@@ -52,7 +52,7 @@ namespace PelmeVia.Remote
             };
             foreach (string candidate in candidates)
             {
-                if (!string.IsNullOrWhiteSpace(candidate) && File.Exists(candidate)) return candidate;
+                if (!string.IsNullOrWhiteSpace(candidate) && Path.IsPathRooted(candidate) && File.Exists(candidate)) return candidate;
             }
             return null;
         }

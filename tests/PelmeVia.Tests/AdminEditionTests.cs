@@ -149,6 +149,19 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
+        public void OnlyLaterConnectedDrivesStayUncheckedOnReopen()
+        {
+            ConnectionEntry connection = Connection("Office", "admin");
+            connection.Options.RedirectDrives = connection.Options.RedirectDynamicDrives = true;
+            using (var dialog = new ConnectionDialog(connection, new string[0], new WireGuardProfile[0], null))
+            {
+                CheckedListBox drives = Field<CheckedListBox>(dialog, "_driveList");
+                Assert.NotEmpty(drives.Items);
+                Assert.Empty(drives.CheckedItems);
+            }
+        }
+
+        [Fact]
         public async Task Job17_TunnelRouteWithoutWireGuardStopsBeforeTheLaunch()
         {
             var document = new VaultDocument();
@@ -199,6 +212,11 @@ namespace PelmeVia.Tests
             Assert.NotEqual(ivan.Id, credential.Id);
             Assert.Equal(tunnel.PrivateKey, forIvan.WireGuardProfiles.Single().PrivateKey);
             Assert.Throws<UnauthorizedAccessException>(() => ProfilePackageService.Import(personal, "Pkg-pass-2"));
+            // A reissue keeps the local description and placement under a parent.
+            ConnectionEntry local = received.Clone(true);
+            local.Description = "Заметка"; local.ParentConnectionId = source.Id;
+            ConnectionEntry updated = ProfilePackageService.PreserveLocalPreferences(local, received);
+            Assert.Equal(new[] { "Заметка", source.Id }, new[] { updated.Description, updated.ParentConnectionId });
         }
 
         [Fact]
@@ -320,6 +338,40 @@ namespace PelmeVia.Tests
             Assert.True(WireGuardService.RoutesOverlap(office, Tunnel("All", "0.0.0.0/0")));
             Assert.False(WireGuardService.RoutesOverlap(office, Tunnel("Other", "10.21.0.0/16, 192.168.6.0/24")));
             Assert.False(WireGuardService.RoutesOverlap(office, Tunnel("Six", "fd00::/8")));
+        }
+
+        [Fact]
+        public void WireGuardIsNeverTakenFromTheWorkingDirectory()
+        {
+            Directory.CreateDirectory(Path.Combine(_folder, "WireGuard"));
+            File.WriteAllText(Path.Combine(_folder, "WireGuard", "wireguard.exe"), "");
+            string previous = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _folder;
+            try { Assert.Null(WireGuardService.FindExecutable()); }
+            finally { Environment.CurrentDirectory = previous; }
+        }
+
+        [Fact]
+        public void AutoLockWaitsForAnOpenDialogSoItsSaveIsKept()
+        {
+            bool locked = true;
+            using (MainForm form = Open(new VaultDocument()))
+            {
+                var driver = new Driver(dialog =>
+                {
+                    if (!(dialog is ConnectionDialog)) return false;
+                    Field<TextBox>(dialog, "_name").Text = "Office";
+                    Field<TextBox>(dialog, "_host").Text = "office.example.test";
+                    Call(form, "BeginAutoLock");
+                    locked = Field<string>(form, "_masterPassword") == null;
+                    return Click(dialog, locked ? "Отмена" : "Сохранить");
+                });
+                Call(form, "AddConnection", null, EventArgs.Empty);
+                driver.Check();
+            }
+            Assert.False(locked);
+            bool restored;
+            Assert.Equal("Office", Store().Load(Password, out restored).Connections.Single().Name);
         }
 
         [Fact]

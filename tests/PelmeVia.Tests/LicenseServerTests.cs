@@ -141,7 +141,7 @@ namespace PelmeVia.Tests
         /// A product other than pelmevia-remote keeps the check from starting the wizard, which
         /// would update the test folder itself.
         /// </summary>
-        static List<string> CheckUpdate(string tamper, string product, out string saved)
+        static List<string> CheckUpdate(string tamper, string product, out string saved, string extension = ".zip")
         {
             // xunit runs the tests in an AppDomain without an entry assembly, from which UpdateClient
             // reads the running version: the User exe becomes the entry through its own
@@ -157,7 +157,7 @@ namespace PelmeVia.Tests
             {
                 using (var server = new StandIn(tamper == null ? "" : "--tamper " + tamper))
                 {
-                    string filename = product + "-user-1.4.9.0.zip";
+                    string filename = product + "-user-1.4.9.0" + extension;
                     using (var zip = ZipFile.Open(Path.Combine(server.Releases, filename), ZipArchiveMode.Create))
                         using (var writer = new StreamWriter(zip.CreateEntry("PelmeVia.Remote.User.exe").Open())) writer.Write("новая версия");
                     UserLicensing.LicenseGate.CheckFreeUpdates(product, "PelmeVia Remote User", "user");
@@ -201,10 +201,11 @@ namespace PelmeVia.Tests
         [InlineData("signature", "verify-manifest")]
         [InlineData("size", "verify-package")]
         [InlineData("sha256", "verify-package")]
-        public void FreeUpdateCheckRefusesASpoiledRelease(string tamper, string stage)
+        [InlineData(null, "verify-package", ".exe")] // unsigned: refused by the signature check
+        public void FreeUpdateCheckRefusesASpoiledRelease(string tamper, string stage, string extension = ".zip")
         {
             string saved;
-            var messages = CheckUpdate(tamper, "pelmevia-test-" + tamper, out saved);
+            var messages = CheckUpdate(tamper, "pelmevia-test-" + (tamper ?? "unsigned"), out saved, extension);
             Assert.Null(saved);
             Assert.Contains(messages, text => text.StartsWith("Проверка обновления не выполнена.") && text.Contains("Этап: " + stage));
         }

@@ -124,6 +124,29 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
+        public void AutoConnectFindsTheTunnelWhateverTheCaseOfItsIdAndStartsItFirst()
+        {
+            string privateKey, publicKey, peerPrivate, peerPublic;
+            Admin::PelmeVia.Remote.WireGuardKeys.Generate(out privateKey, out publicKey);
+            Admin::PelmeVia.Remote.WireGuardKeys.Generate(out peerPrivate, out peerPublic);
+            var tunnel = new U.WireGuardProfile { Name = "VPN", PrivateKey = privateKey, InterfaceAddresses = "10.8.0.2/32" };
+            tunnel.Peers.Add(new U.WireGuardPeer { PublicKey = peerPublic, AllowedIps = "10.20.0.0/16", Endpoint = "vpn.example.test:51820" });
+            U.ConnectionEntry connection = Connection("Склад", "rdp1.example.test");
+            connection.WireGuardProfileId = tunnel.Id.ToUpperInvariant();
+            var document = new U.VaultDocument { Settings = { AutoConnectSingle = true } };
+            document.Connections.Add(connection);
+            document.WireGuardProfiles.Add(tunnel);
+            var form = new U.MainForm(_store, document, "Пароль-12345", false);
+            var seen = new List<string>();
+            using (new Answers((f, n) => { seen.Add(f.GetType().Name); f.DialogResult = DialogResult.OK; return true; }))
+                Call(form, "AutoConnectSingle", null, EventArgs.Empty);
+            // The countdown, then the tunnel: WireGuard is not installed here.
+            Assert.Equal(new[] { "Form", "WireGuardRequiredDialog" }, seen);
+            Assert.Equal("WireGuard не установлен", Field<Dictionary<string, string>>(form, "_sessionStates")[connection.Id]);
+            form.Dispose();
+        }
+
+        [Fact]
         public void ImportUpdatesTheIssuedConnectionKeepingLocalNameAndAddsTheNewOne()
         {
             var issued = new AdminEntry { Name = "Бухгалтерия", Host = "rdp1.example.test" };

@@ -284,8 +284,9 @@ namespace PelmeVia.Licensing
             long expected=Convert.ToInt64(release["size"]); FileInfo info=new FileInfo(path); if(info.Length!=expected) throw new InvalidOperationException("Размер загруженного файла не совпадает.");
             string actual; using(FileStream stream=File.OpenRead(path)) using(SHA256 sha=SHA256.Create()) actual=LicenseApiClient.Hex(sha.ComputeHash(stream)).ToLowerInvariant(); if(!string.Equals(actual,LicenseApiClient.Text(release,"sha256"),StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Контрольная сумма загруженного файла не совпадает.");
             // Only .exe and .msi packages also need a valid Windows Authenticode signature. Other
-            // extensions rely on size and hash alone.
-            string extension=Path.GetExtension(path).ToLowerInvariant(); if((extension==".exe"||extension==".msi")&&!AuthenticodeVerifier.IsTrusted(path)) throw new InvalidOperationException("Цифровая подпись исполняемого файла не прошла проверку Windows.");
+            // extensions rely on size and hash alone. The extension is the release file's, since
+            // path still carries the ".partial" download name.
+            string extension=Path.GetExtension(LicenseApiClient.Text(release,"filename")).ToLowerInvariant(); if((extension==".exe"||extension==".msi")&&!AuthenticodeVerifier.IsTrusted(path)) throw new InvalidOperationException("Цифровая подпись исполняемого файла не прошла проверку Windows.");
         }
         private static bool SameKey(string left,string right)
         {

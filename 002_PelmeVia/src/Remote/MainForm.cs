@@ -815,7 +815,7 @@ namespace PelmeVia.Remote {
       // that reloaded the document.
       if (IsDisposed || !_document.Connections.Contains(connection)) return;
       var wireGuard = _document.WireGuardProfiles.FirstOrDefault(
-        p => p.Id == connection.WireGuardProfileId);
+        p => string.Equals(p.Id, connection.WireGuardProfileId, StringComparison.OrdinalIgnoreCase));
       if (!string.IsNullOrWhiteSpace(connection.WireGuardProfileId) && wireGuard == null) {
         Ui.Error(this, new InvalidOperationException("Профиль WireGuard отсутствует. Импортируй полный пакет подключения."));
         return;
@@ -1004,6 +1004,9 @@ namespace PelmeVia.Remote {
     private void BeginAutoLock() {
       if (LocalUserMode) return;
       if (_locking || _autoLockPending || IsDisposed) return;
+      // While a dialog is open the lock waits for it to close: its save needs the password that
+      // the lock clears.
+      if (Application.OpenForms.Cast<Form>().Any(form => form.Modal)) return;
       bool activeAndVisible = ActiveForm == this && WindowState != FormWindowState.Minimized;
       if (!ShouldDeferAutoLock(WindowState, activeAndVisible)) {
         LockApplication();

@@ -76,7 +76,8 @@ namespace PelmeVia.Remote.UserSetup
             }
             catch(Exception exception)
             {
-                // Rollback returns the backup paths it could not restore. When there are any, they
+                // Rollback returns the paths it could not restore (the backup, or the new file it
+                // could not remove). When there are any, they
                 // are attached to a wrapping error; otherwise the original exception is rethrown
                 // as is.
                 string rollbackFailures=Rollback();
@@ -104,7 +105,7 @@ namespace PelmeVia.Remote.UserSetup
                     if(!item.BackupComplete)continue;
                     if(File.Exists(item.Path))File.Delete(item.Path);
                     if(File.Exists(item.Backup))File.Move(item.Backup,item.Path);
-                }catch{_items[i].RollbackFailed=true; failures.Add(_items[i].Backup);}
+                }catch{_items[i].RollbackFailed=true; failures.Add(_items[i].Existed?_items[i].Backup:_items[i].Path);}
             }
             return string.Join("; ",failures.ToArray());
         }
