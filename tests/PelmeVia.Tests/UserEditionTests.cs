@@ -126,11 +126,7 @@ namespace PelmeVia.Tests
         [Fact]
         public void AutoConnectFindsTheTunnelWhateverTheCaseOfItsIdAndStartsItFirst()
         {
-            string privateKey, publicKey, peerPrivate, peerPublic;
-            Admin::PelmeVia.Remote.WireGuardKeys.Generate(out privateKey, out publicKey);
-            Admin::PelmeVia.Remote.WireGuardKeys.Generate(out peerPrivate, out peerPublic);
-            var tunnel = new U.WireGuardProfile { Name = "VPN", PrivateKey = privateKey, InterfaceAddresses = "10.8.0.2/32" };
-            tunnel.Peers.Add(new U.WireGuardPeer { PublicKey = peerPublic, AllowedIps = "10.20.0.0/16", Endpoint = "vpn.example.test:51820" });
+            var tunnel = new U.WireGuardProfile { Name = "VPN" };
             U.ConnectionEntry connection = Connection("Склад", "rdp1.example.test");
             connection.WireGuardProfileId = tunnel.Id.ToUpperInvariant();
             var document = new U.VaultDocument { Settings = { AutoConnectSingle = true } };

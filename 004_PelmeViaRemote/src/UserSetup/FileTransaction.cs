@@ -77,9 +77,8 @@ namespace PelmeVia.Remote.UserSetup
             catch(Exception exception)
             {
                 // Rollback returns the paths it could not restore (the backup, or the new file it
-                // could not remove). When there are any, they
-                // are attached to a wrapping error; otherwise the original exception is rethrown
-                // as is.
+                // could not remove). When there are any, they are attached to a wrapping error;
+                // otherwise the original exception is rethrown as is.
                 string rollbackFailures=Rollback();
                 if(!string.IsNullOrEmpty(rollbackFailures)) throw new InvalidOperationException("Не удалось полностью откатить установку. Сохрани резервные файлы и обратись в поддержку: "+rollbackFailures,exception);
                 throw;
