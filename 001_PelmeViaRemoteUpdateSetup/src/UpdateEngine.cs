@@ -44,7 +44,7 @@ namespace PelmeVia.Remote.UpdateSetup {
         var parts=new List<string>(); foreach(string part in name.Split('/','\\')){ if(part=="..") throw new InvalidDataException("Пакет содержит недопустимый путь: "+name); if(part.Length>0) parts.Add(part); }
         if(parts.Count==0 || name.EndsWith("/") || name.EndsWith("\\")) continue;
         if(string.Equals(parts[0],"Data",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Пакет не должен содержать файлы Data: "+name);
-        string relative=string.Join(Path.DirectorySeparatorChar.ToString(),parts.ToArray());
+        string relative=string.Join(Path.DirectorySeparatorChar.ToString(),parts);
         if(string.Equals(relative,SetupForm.Executable(edition),StringComparison.OrdinalIgnoreCase)) hasExecutable=true;
         using(Stream input=entry.Open()) using(var content=new MemoryStream()){ input.CopyTo(content); files.Add(new KeyValuePair<string,byte[]>(relative,content.ToArray())); }
       }
@@ -83,7 +83,7 @@ namespace PelmeVia.Remote.UpdateSetup {
         for(int i=steps.Count-1;i>=0;i--){ Step step=steps[i];
           try{ if(File.Exists(step.Temp)) File.Delete(step.Temp); if(step.Placed) File.Delete(step.Target); if(step.Existed) File.Move(step.Backup,step.Target); }catch{ failures.Add(step.Existed?step.Backup:step.Target); } }
         for(int i=createdFolders.Count-1;i>=0;i--) try{ Directory.Delete(createdFolders[i]); }catch{}
-        string kept=string.Join("; ",failures.ToArray()); Write("rolled back"+(kept.Length>0?", kept: "+kept:""));
+        string kept=string.Join("; ",failures); Write("rolled back"+(kept.Length>0?", kept: "+kept:""));
         if(kept.Length>0) throw new InvalidOperationException("Не удалось полностью откатить обновление. Сохрани резервные файлы и обратись в поддержку: "+kept,error);
         throw;
       }

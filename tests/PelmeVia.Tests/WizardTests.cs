@@ -54,7 +54,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job1_UpdatesUserEditionKeepsDataRecordsStartEntryAndLaunches()
+        public void UpdatesUserEditionKeepsDataRecordsStartEntryAndLaunches()
         {
             string target = OldInstall(), home = Path.Combine(_dir, "home"), exe = Path.Combine(_dir, "PelmeVia.Remote.User.exe");
             // The new version: a real exe that records how it was started.
@@ -77,7 +77,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job3_ElevatedHelperInstallsOnlyAndExitsZero()
+        public void ElevatedHelperInstallsOnlyAndExitsZero()
         {
             string target = OldInstall(), home = Path.Combine(_dir, "home");
             string package = Zip("user.zip", E("PelmeVia.Remote.User.exe", "new"));
@@ -104,14 +104,14 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job2_WithoutPayloadTheFullSetupRefusesWithExitCode1()
+        public void WithoutPayloadTheFullSetupRefusesWithExitCode1()
         {
             Assert.Null(typeof(Engine).Assembly.GetManifestResourceStream("Setup.Payload.zip"));
             Assert.Contains("Этот мастер запускается из PelmeVia Remote", RunMainRefused());
         }
 
         [Fact]
-        public void Job3_OddArgumentCountAndUnknownEditionAreRefusedAndLogged()
+        public void OddArgumentCountAndUnknownEditionAreRefusedAndLogged()
         {
             Assert.Contains("Некорректные параметры установщика.", RunMainRefused("--package", "p.zip", "--sha256"));
             Assert.Contains("Неверная редакция программы.", RunMainRefused("--package", "p.zip", "--sha256", "00", "--edition", "full"));
