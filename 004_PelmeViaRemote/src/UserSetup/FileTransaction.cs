@@ -69,7 +69,6 @@ namespace PelmeVia.Remote.UserSetup
                     // pre-existing file it cannot restore.
                     item.MutationStarted=true;
                     try{if(item.Existed)File.Replace(item.Temp,item.Path,null,true);else File.Move(item.Temp,item.Path);}
-                    catch(PlatformNotSupportedException){ReplaceFallback(item);}
                     catch(NotSupportedException){ReplaceFallback(item);}
                     item.Applied=true;
                 }
@@ -106,7 +105,7 @@ namespace PelmeVia.Remote.UserSetup
                     if(File.Exists(item.Backup))File.Move(item.Backup,item.Path);
                 }catch{_items[i].RollbackFailed=true; failures.Add(_items[i].Existed?_items[i].Backup:_items[i].Path);}
             }
-            return string.Join("; ",failures.ToArray());
+            return string.Join("; ",failures);
         }
         private void Cleanup()
         {

@@ -37,8 +37,7 @@ namespace PelmeVia.Remote.UserSetup
             if (!args.Name.StartsWith("BouncyCastle.Cryptography,",
                     StringComparison.OrdinalIgnoreCase))
                 return null;
-            Assembly executing = Assembly.GetExecutingAssembly();
-            using (Stream s = executing.GetManifestResourceStream("Setup.BouncyCastle.dll"))
+            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("Setup.BouncyCastle.dll"))
             {
                 if (s == null) return null;
                 byte[] buf = new byte[s.Length];

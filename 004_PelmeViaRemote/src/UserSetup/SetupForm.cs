@@ -67,10 +67,10 @@ namespace PelmeVia.Remote.UserSetup
             // The catch treats the folder as a new install with both modes selectable.
             try
             {
-                string existing=Path.Combine(_folder.Text.Trim(),"Data","PelmeViaRemote.User.vault");
+                string vaultPath=Path.Combine(_folder.Text.Trim(),"Data",AppInfo.VaultFileName);
                 // When the main vault file is missing, the .bak copy is checked instead. If only
                 // the .vault.bak file exists, that file is read and _hasExisting becomes true.
-                string candidate=File.Exists(existing)?existing:existing+".bak";
+                string candidate=File.Exists(vaultPath)?vaultPath:vaultPath+".bak";
                 _hasExisting=File.Exists(candidate);
                 bool local=_hasExisting && LocalVaultProtection.IsLocal(File.ReadAllBytes(candidate));
                 // An existing vault fixes the mode: the matching radio is checked, both radios are
@@ -113,7 +113,7 @@ namespace PelmeVia.Remote.UserSetup
                 string setup=Application.ExecutablePath;
                 // Control values are copied into locals before the first await, so the worker
                 // delegates below never read controls off the UI thread.
-                string destination=_folder.Text.Trim(),package=_package.Text,existing=_existing.Text,newPassword=_new.Text;
+                string destination=_folder.Text.Trim(),packagePassword=_package.Text,existingPassword=_existing.Text,newPassword=_new.Text;
                 bool local=_local.Checked;
                 bool launch=_launch.Checked; var engine=new SetupEngine();
                 LogEvent("package-read","started");
@@ -121,7 +121,7 @@ namespace PelmeVia.Remote.UserSetup
                 // the profile with the package password run on the thread pool, so the window
                 // stays responsive.
                 SetupEngine.Bundle bundle=await Task.Run(delegate{return engine.ReadBundle(setup);});
-                TransferDocument profile=await Task.Run(delegate{return engine.ValidateProfile(bundle,package);});
+                TransferDocument profile=await Task.Run(delegate{return engine.ValidateProfile(bundle,packagePassword);});
                 LogEvent("package-validation","success");
                 // The dialog edits the validated profile in place. Cancelling returns before any
                 // file is written, and the finally block still re-enables the inputs.
@@ -137,7 +137,7 @@ namespace PelmeVia.Remote.UserSetup
                 // The progress callback is called from the worker thread, so it posts status text
                 // with BeginInvoke. A non-empty result means the install succeeded with a shortcut
                 // warning.
-                string shortcutWarning=await Task.Run(delegate{return engine.Install(bundle,profile,package,existing,destination,delegate(string s){BeginInvoke((Action)delegate{_status.Text=s;});},true,local,newPassword);});
+                string shortcutWarning=await Task.Run(delegate{return engine.Install(bundle,profile,packagePassword,existingPassword,destination,delegate(string s){BeginInvoke((Action)delegate{_status.Text=s;});},true,local,newPassword);});
                 LogEvent("installation",string.IsNullOrEmpty(shortcutWarning)?"success":"success-with-shortcut-warning");
                 _progress.Style=ProgressBarStyle.Continuous;_progress.Value=100;_status.Text=string.IsNullOrEmpty(shortcutWarning)?"Установка завершена.":shortcutWarning;
                 // _busy is cleared here because FormClosingHandler would otherwise cancel the
@@ -148,7 +148,7 @@ namespace PelmeVia.Remote.UserSetup
                 {
                     // A failed launch keeps the form open with the error shown and Save enabled,
                     // since the files are already in place.
-                    try{Process.Start(Path.Combine(destination,"PelmeVia.Remote.User.exe"));}
+                    try{Process.Start(Path.Combine(destination,SetupEngine.UserExecutable));}
                     catch(Exception ex){_status.Text="Установка завершена; запуск не выполнен: "+SafeMessage(ex);Log(ex);_save.Enabled=true;return;}
                 }
                 Close();
@@ -179,8 +179,8 @@ namespace PelmeVia.Remote.UserSetup
             _diagnostic+=line;
             try
             {
-                string local=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PelmeVia","RemoteUserSetup"); Directory.CreateDirectory(local);
-                string file=Path.Combine(local,"setup.log");
+                string logFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PelmeVia","RemoteUserSetup"); Directory.CreateDirectory(logFolder);
+                string file=Path.Combine(logFolder,"setup.log");
                 // Past 1048576 bytes, setup.log is moved to setup.log.1, replacing any older one,
                 // so at most two log files exist.
                 if(File.Exists(file)&&new FileInfo(file).Length>1048576L){string old=file+".1";if(File.Exists(old))File.Delete(old);File.Move(file,old);}
