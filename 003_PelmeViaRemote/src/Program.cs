@@ -50,7 +50,7 @@ namespace PelmeVia.Remote
                 try
                 {
                     // Runs before the vault is opened.
-                    CredentialService.RecoverAbandonedBackups();
+                    CredentialService.RecoverAbandonedCleanups();
                     VaultStore store = new VaultStore();
                     VaultDocument document;
                     string password;

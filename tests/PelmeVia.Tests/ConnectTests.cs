@@ -120,10 +120,10 @@ namespace PelmeVia.Tests
             CredentialService.Store("TERMSRV/a", "u", "p");
             CredentialService.Store("TERMSRV/b", "u", "p");
             Set("PATH", _temp);
-            CredentialService.RecoverAbandonedBackups();
+            CredentialService.RecoverAbandonedCleanups();
             Assert.True(File.Exists(Path.ChangeExtension(overdue, ".cleanup")));
             Set("PATH", _saved["PATH"] + Path.PathSeparator + Stubs);
-            CredentialService.RecoverAbandonedBackups();
+            CredentialService.RecoverAbandonedCleanups();
             Assert.DoesNotContain("TERMSRV/a", Store);
             Assert.Contains("TERMSRV/b", Store);
             Assert.Equal(new[] { running, Path.ChangeExtension(running, ".cleanup") }.OrderBy(p => p), Directory.GetFiles(Sessions).OrderBy(p => p));

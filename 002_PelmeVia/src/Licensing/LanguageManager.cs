@@ -32,7 +32,7 @@ namespace PelmeVia.Licensing
         private static Dictionary<string, string> russian;
         private static List<KeyValuePair<Regex, string>> patterns;
         private static bool englishActive;
-        private static bool walked;
+        private static bool englishUsed;
         private static Timer timer;
         private static readonly ConditionalWeakTable<object, Slot> texts = new ConditionalWeakTable<object, Slot>();
         private static readonly ConditionalWeakTable<object, Slot> tips = new ConditionalWeakTable<object, Slot>();
@@ -166,7 +166,7 @@ namespace PelmeVia.Licensing
         /// <summary>Looks at every open form: a picker for new ones, then their texts.</summary>
         internal static void Refresh()
         {
-            if (englishActive) walked = true;
+            if (englishActive) englishUsed = true;
             Form[] forms;
             try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
             catch { return; }
@@ -182,7 +182,7 @@ namespace PelmeVia.Licensing
                             if (host is Panel && host.Controls.Count == 0) AddPicker(host);
                     }
                     // Nothing to restore while Russian has been on all the time.
-                    if (walked) Walk(form, form);
+                    if (englishUsed) Walk(form, form);
                 }
                 catch { }
             }

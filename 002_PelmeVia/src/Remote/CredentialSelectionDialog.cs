@@ -129,7 +129,7 @@ namespace PelmeVia.Remote
                 // The list is rebuilt in both cases from the connection's current credentials. It
                 // is reselected by id, so the preferred profile is kept only if it is still
                 // present.
-                CredentialProfile preferred = result == System.Windows.Forms.DialogResult.OK ? dialog.SelectedCredential : current;
+                CredentialProfile preferred = result == DialogResult.OK ? dialog.SelectedCredential : current;
                 RefreshProfiles(preferred);
             }
         }

@@ -75,7 +75,7 @@ namespace PelmeVia.Remote
         /// or the PC was shut down). Records still within their lifetime belong to a running
         /// helper and are left alone.
         /// </summary>
-        public static void RecoverAbandonedBackups()
+        public static void RecoverAbandonedCleanups()
         {
             try
             {

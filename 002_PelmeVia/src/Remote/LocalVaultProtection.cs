@@ -99,7 +99,7 @@ namespace PelmeVia.Remote
             // Rejects foreign files before anything is parsed, with a different message than the
             // corruption errors.
             if (!IsLocal(package)) throw new InvalidDataException("Файл не является локальным хранилищем PelmeVia Remote.");
-            byte[] wrappedKey = null, entropy = null, plaintext = null, passwordBytes = null;
+            byte[] wrapped = null, entropy = null, plaintext = null, passwordBytes = null;
             try
             {
                 using (MemoryStream input = new MemoryStream(package, false))
@@ -112,13 +112,13 @@ namespace PelmeVia.Remote
                     // both truncated and padded files fail.
                     if (magic.Length != MagicText.Length || version != Version || wrappedLength < 16 || wrappedLength > MaxInnerBytes + 1048576 || wrappedLength != input.Length - input.Position)
                         throw new InvalidDataException("Локальное хранилище повреждено.");
-                    wrappedKey = reader.ReadBytes(wrappedLength);
-                    if (wrappedKey.Length != wrappedLength) throw new InvalidDataException("Локальное хранилище повреждено.");
+                    wrapped = reader.ReadBytes(wrappedLength);
+                    if (wrapped.Length != wrappedLength) throw new InvalidDataException("Локальное хранилище повреждено.");
                 }
                 entropy = MachineEntropy();
                 // A DPAPI failure, which happens for example under another account, is reported as
                 // an unavailable store rather than a corrupt one.
-                try { plaintext = ProtectedData.Unprotect(wrappedKey, entropy, DataProtectionScope.CurrentUser); }
+                try { plaintext = ProtectedData.Unprotect(wrapped, entropy, DataProtectionScope.CurrentUser); }
                 catch (CryptographicException ex) { throw LocalUnavailable(ex); }
                 using (MemoryStream input = new MemoryStream(plaintext, false))
                 using (BinaryReader reader = new BinaryReader(input, Encoding.UTF8))
@@ -146,7 +146,7 @@ namespace PelmeVia.Remote
             }
             catch (EndOfStreamException ex) { Log("Unprotect", "InvalidData"); throw new InvalidDataException("Локальное хранилище повреждено.", ex); }
             catch (Exception ex) { Log("Unprotect", ex.GetType().Name); throw; }
-            finally { CryptoContainer.Clear(wrappedKey); CryptoContainer.Clear(entropy); CryptoContainer.Clear(plaintext); CryptoContainer.Clear(passwordBytes); }
+            finally { CryptoContainer.Clear(wrapped); CryptoContainer.Clear(entropy); CryptoContainer.Clear(plaintext); CryptoContainer.Clear(passwordBytes); }
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace PelmeVia.Remote
                     File.WriteAllText(temp, DateTime.UtcNow.ToString("o") + " LocalVault LogRotated\r\n", Encoding.UTF8);
                     File.Replace(temp, path, null, true);
                 }
-                File.AppendAllText(path, DateTime.UtcNow.ToString("o") + " Remote=1.4.8.19 OS=" + Environment.OSVersion + " CLR=" + Environment.Version + " LocalVault " + safeStage + " " + safeResult + "\r\n", Encoding.UTF8);
+                File.AppendAllText(path, DateTime.UtcNow.ToString("o") + " Remote=" + AppInfo.Version + " OS=" + Environment.OSVersion + " CLR=" + Environment.Version + " LocalVault " + safeStage + " " + safeResult + "\r\n", Encoding.UTF8);
             }
             catch { }
         }

@@ -406,7 +406,7 @@ namespace PelmeVia.Remote {
       var topItem = _connections.View == View.Details && _connections.IsHandleCreated &&
         _connections.Items.Count > 0 ? _connections.TopItem : null;
       var topId = topItem == null ? null : ((ConnectionEntry)topItem.Tag).Id;
-      var topTop = topItem == null ? 0 : topItem.Bounds.Top;
+      var topOffset = topItem == null ? 0 : topItem.Bounds.Top;
       var selectedId = SelectedConnection()?.Id;
       var query = (_search.Text ?? string.Empty).Trim();
       var group = _group.SelectedIndex <= 0 ? null : _group.SelectedItem as string;
@@ -424,9 +424,6 @@ namespace PelmeVia.Remote {
           connection.SupportContact;
         if (query.Length > 0 &&
             searchable.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
-        // Called for its effect on the connection's credentials before display; the return value
-        // is not used here.
-        connection.DefaultCredential();
         var item = new ListViewItem(
           (connection.IsFavorite ? "★ " : "") + connection.Name, 0);
         item.SubItems.Add(SessionStatus(connection.Id));
@@ -461,7 +458,7 @@ namespace PelmeVia.Remote {
           // Setting TopItem alone snaps to the item; the extra scroll restores any partial offset
           // it had before.
           SendMessage(_connections.Handle, LVM_SCROLL, IntPtr.Zero,
-            new IntPtr(top.Bounds.Top - topTop));
+            new IntPtr(top.Bounds.Top - topOffset));
         }
       }
       var active = _document.WireGuardProfiles.Count(WireGuardService.IsActive);
@@ -896,10 +893,10 @@ namespace PelmeVia.Remote {
       try {
         var imported = ProfilePackageService.Import(
           open.FileName, password.PasswordValue);
-        const string floatingWindowInfo =
+        const string importIntro =
           "Пакет добавит или обновит подключения. При обновлении сохранятся твои названия и избранное.\r\n\r\n";
-        const string floatingWindowSeparator = "\r\n\r\n";
-        var question = floatingWindowInfo + string.Join(floatingWindowSeparator,
+        const string entrySeparator = "\r\n\r\n";
+        var question = importIntro + string.Join(entrySeparator,
           imported.Connections.Take(10).Select(c => {
             var match = _document.Connections.FirstOrDefault(
               item => ProfilePackageService.MatchesIssuedProfile(item, c));
@@ -955,17 +952,17 @@ namespace PelmeVia.Remote {
     /// password. Leaving password mode first requires the current password to load the store.
     /// </summary>
     private void ChangePassword(object sender, EventArgs e) {
-      bool current = _store.IsLocalMode;
-      if (!current) {
+      bool currentlyLocal = _store.IsLocalMode;
+      if (!currentlyLocal) {
         using var authentication = PasswordDialog.Unlock();
         if (authentication.ShowDialog(this) != DialogResult.OK) return;
         try { bool recovered; _store.Load(authentication.PasswordValue, out recovered); }
         catch (Exception ex) { Ui.Error(this, ex); return; }
       }
-      using var mode = new AccessModeDialog(current);
+      using var mode = new AccessModeDialog(currentlyLocal);
       if (mode.ShowDialog(this) != DialogResult.OK) return;
       if (mode.LocalMode) {
-        if (current) return; // выбран тот же режим; файл сохранювать не нужно
+        if (currentlyLocal) return; // выбран тот же режим; файл сохранять не нужно
         try {
           var localPassword = LocalVaultProtection.NewPassword();
           _store.SaveLocal(_document, localPassword);
@@ -1029,8 +1026,8 @@ namespace PelmeVia.Remote {
     private void ResumeDeferredAutoLock() {
       if (!_autoLockPending || _locking || _deferredUnlockScheduled ||
           !IsHandleCreated || IsDisposed) return;
-      bool activeAndVisible = ActiveForm == this;
-      if (!CanShowDeferredUnlock(Visible, WindowState, activeAndVisible)) return;
+      bool active = ActiveForm == this;
+      if (!CanShowDeferredUnlock(Visible, WindowState, active)) return;
       _deferredUnlockScheduled = true;
       BeginInvoke(new MethodInvoker(() => {
         _deferredUnlockScheduled = false;

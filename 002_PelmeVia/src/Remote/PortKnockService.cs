@@ -11,9 +11,7 @@ namespace PelmeVia.Remote
     {
         public static void Execute(string host, PortKnockOptions options)
         {
-            Execute(host, options,
-                (target, payloadBytes, timeout) => SendPacket(target, payloadBytes, timeout),
-                milliseconds => Thread.Sleep(milliseconds));
+            Execute(host, options, SendPacket, Thread.Sleep);
         }
 
         /// <summary>

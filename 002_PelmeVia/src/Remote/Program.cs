@@ -52,7 +52,7 @@ namespace PelmeVia.Remote
                 try
                 {
                     // Runs before the vault is opened.
-                    CredentialService.RecoverAbandonedBackups();
+                    CredentialService.RecoverAbandonedCleanups();
                     VaultStore store = new VaultStore();
                     string password;
                     VaultDocument document = OpenVault(store, out password);

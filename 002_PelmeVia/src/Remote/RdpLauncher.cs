@@ -25,7 +25,7 @@ namespace PelmeVia.Remote
             bool store = credential != null && !string.IsNullOrWhiteSpace(credential.Username) && !string.IsNullOrEmpty(credential.Password);
             string target = store ? "TERMSRV/" + host : CredentialService.NoTarget;
             // The record is written first, so a crash at any later step leaves something for
-            // RecoverAbandonedBackups to clean.
+            // RecoverAbandonedCleanups to clean.
             string rdpPath = CredentialService.BeginSession(target, credentialLifetimeSeconds);
             Process process;
             try

@@ -41,7 +41,7 @@ namespace PelmeVia.Remote
   public static VaultDocument Read(string path,string password){
    // A backup that opens only through its own ".bak" spare is rejected rather than accepted
    // silently.
-   try{bool ignored;VaultDocument document=new VaultStore(Path.GetFileName(path),Path.GetDirectoryName(Path.GetFullPath(path))).Load(password,out ignored);if(ignored)throw new InvalidOperationException("Выбранная копия повреждена. Выбери другую резервную копию.");ModelValidator.ValidateVault(document);RemoteOperationLog.Write("backup-read","verified",null);return document;}
+   try{bool recovered;VaultDocument document=new VaultStore(Path.GetFileName(path),Path.GetDirectoryName(Path.GetFullPath(path))).Load(password,out recovered);if(recovered)throw new InvalidOperationException("Выбранная копия повреждена. Выбери другую резервную копию.");ModelValidator.ValidateVault(document);RemoteOperationLog.Write("backup-read","verified",null);return document;}
    catch(Exception ex){RemoteOperationLog.Write("backup-read","failed",ex);throw;}
   }
  }

@@ -40,7 +40,7 @@ namespace PelmeVia.Remote
                     if(IsLocalFile(_path))return true;
                     using(var stream=File.OpenRead(_path)){var header=new byte[8];if(stream.Read(header,0,header.Length)==header.Length&&System.Text.Encoding.ASCII.GetString(header)==Magic)return false;}
                 }
-                string backup=_path+".bak"; return File.Exists(backup)? IsLocalFile(backup):false;
+                string backup=_path+".bak"; return File.Exists(backup) && IsLocalFile(backup);
             }
         }
 
