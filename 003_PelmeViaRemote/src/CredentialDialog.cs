@@ -34,7 +34,7 @@ namespace PelmeVia.Remote
 			// Only an existing profile's password needs authorization to reveal; text typed into a
 			// new profile can be shown freely.
 			_passwordRevealRequiresAuthorization = source != null;
-			base.Text = ((source == null) ? "Новый пользователь" : "Изменить пользователя");
+			base.Text = source == null ? "Новый пользователь" : "Изменить пользователя";
 			base.ClientSize = new Size(480, 255);
 			base.FormBorderStyle = FormBorderStyle.FixedDialog;
 			base.StartPosition = FormStartPosition.CenterParent;
@@ -42,28 +42,28 @@ namespace PelmeVia.Remote
 			Ui.EnableMinimizeWithOwner(this);
 			base.Font = new Font("Segoe UI", 9f);
 			Ui.ApplyWindowIcon(this);
-			int num = 150;
+			int controlLeft = 150;
 			base.Controls.Add(Ui.Label("Название профиля:", 18, 22, 125));
 			base.Controls.Add(Ui.Label("Имя пользователя:", 18, 57, 125));
 			base.Controls.Add(Ui.Label("Пароль:", 18, 92, 125));
 			base.Controls.Add(Ui.Label("Домен/компьютер:", 18, 127, 125));
 			_label = new TextBox
 			{
-				Left = num,
+				Left = controlLeft,
 				Top = 20,
 				Width = 310,
 				TabIndex = 0
 			};
 			_username = new TextBox
 			{
-				Left = num,
+				Left = controlLeft,
 				Top = 55,
 				Width = 310,
 				TabIndex = 1
 			};
 			_password = new TextBox
 			{
-				Left = num,
+				Left = controlLeft,
 				Top = 90,
 				Width = 310,
 				UseSystemPasswordChar = true,
@@ -71,7 +71,7 @@ namespace PelmeVia.Remote
 			};
 			_domain = new TextBox
 			{
-				Left = num,
+				Left = controlLeft,
 				Top = 125,
 				Width = 310,
 				TabIndex = 3
@@ -82,7 +82,7 @@ namespace PelmeVia.Remote
 			_default = new CheckBox
 			{
 				Text = "Использовать по умолчанию",
-				Left = num,
+				Left = controlLeft,
 				Top = 160,
 				Width = 220,
 				Enabled = allowDefault,
@@ -114,17 +114,17 @@ namespace PelmeVia.Remote
 			};
 			// Adding controls in a different order leaves navigation unchanged, because the
 			// TabIndex values fix it.
-			base.Controls.AddRange(new Control[6] { _label, _username, _domain, _password, _default, show });
-			Button button = Ui.Button("Сохранить", 270, 205, 90, OnSave);
-			button.TabIndex = 6;
-			Button button2 = Ui.Button("Отмена", 370, 205, 90, delegate
+			base.Controls.AddRange(new Control[] { _label, _username, _domain, _password, _default, show });
+			Button save = Ui.Button("Сохранить", 270, 205, 90, OnSave);
+			save.TabIndex = 6;
+			Button cancel = Ui.Button("Отмена", 370, 205, 90, delegate
 			{
 				base.DialogResult = DialogResult.Cancel;
 			});
-			button2.TabIndex = 7;
-			base.Controls.AddRange(new Control[2] { button, button2 });
-			base.AcceptButton = button;
-			base.CancelButton = button2;
+			cancel.TabIndex = 7;
+			base.Controls.AddRange(new Control[] { save, cancel });
+			base.AcceptButton = save;
+			base.CancelButton = cancel;
 			// The ToolTip is not a child control, so closing the form would not dispose it without
 			// this.
 			FormClosed += delegate

@@ -274,7 +274,7 @@ internal sealed class CredentialSelectionDialog : Form {
     };
     Controls.Add(_portKnocking);
 
-    Controls.Add(Ui.Button("Временные данные…", 20, 170 + routeRowOffset, 145, TemporaryCredential));
+    Controls.Add(Ui.Button("Временные данные…", 20, 170 + routeRowOffset, 145, ManageTemporaryCredentials));
     var connect = Ui.Button("Подключиться", 270, 170 + routeRowOffset, 100, OnConnect);
     var cancel = Ui.Button("Отмена", 380, 170 + routeRowOffset, 95, delegate { DialogResult = DialogResult.Cancel; });
     Controls.AddRange(new Control[] { connect, cancel });
@@ -282,7 +282,7 @@ internal sealed class CredentialSelectionDialog : Form {
     CancelButton = cancel;
   }
 
-  private void TemporaryCredential(object sender, EventArgs e) {
+  private void ManageTemporaryCredentials(object sender, EventArgs e) {
     // Captured before the manager opens, because the manager can rebuild the credential list and
     // the combo box would lose its selected object.
     var previous = SelectedProfile();

@@ -59,19 +59,19 @@ namespace PelmeVia.Remote
             WindowPlacementStore.Attach(this, "PelmeVia.Remote");
 
             var top = new Panel { Dock = DockStyle.Top, Height = 50, Padding = new Padding(6) };
-            var search = new TableLayoutPanel
+            var topLayout = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill, ColumnCount = 7, RowCount = 1,
                 Margin = new Padding(0), Padding = new Padding(0)
             };
-            search.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 44F));
-            search.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            search.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
-            search.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            search.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
-            search.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130F));
-            search.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140F));
-            search.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+            topLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 44F));
+            topLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            topLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
+            topLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            topLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
+            topLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130F));
+            topLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140F));
+            topLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             Image logoImage = Ui.LoadLogo();
             var logo = new PictureBox
             {
@@ -79,8 +79,8 @@ namespace PelmeVia.Remote
                 SizeMode = PictureBoxSizeMode.Zoom, Image = logoImage,
                 AccessibleName = "PelmeVia Remote"
             };
-            search.Controls.Add(logo, 0, 0);
-            search.Controls.Add(new SingleLineCaption
+            topLayout.Controls.Add(logo, 0, 0);
+            topLayout.Controls.Add(new SingleLineCaption
             {
                 Name = "SearchCaption",
                 Text = "Поиск:", AutoSize = true, Dock = DockStyle.Fill,
@@ -88,8 +88,8 @@ namespace PelmeVia.Remote
             }, 1, 0);
             _search = new TextBox { Dock = DockStyle.Fill, Margin = new Padding(3, 8, 6, 5) };
             _search.TextChanged += delegate { RefreshList(); };
-            search.Controls.Add(_search, 2, 0);
-            search.Controls.Add(new SingleLineCaption
+            topLayout.Controls.Add(_search, 2, 0);
+            topLayout.Controls.Add(new SingleLineCaption
             {
                 Text = "Группа:", AutoSize = true, Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true
@@ -100,21 +100,21 @@ namespace PelmeVia.Remote
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
             _group.SelectedIndexChanged += delegate { RefreshList(); };
-            search.Controls.Add(_group, 4, 0);
+            topLayout.Controls.Add(_group, 4, 0);
             Button lockButton = Ui.Button("Заблокировать", 0, 0, 120,
                 delegate { LockApplication(); });
             lockButton.Name = "LockApplicationButton";
             lockButton.Dock = DockStyle.Fill;
             lockButton.Margin = new Padding(4, 5, 4, 5);
-            search.Controls.Add(lockButton, 5, 0);
+            topLayout.Controls.Add(lockButton, 5, 0);
             var languageHost = new Panel
             {
                 Name = "PelmeViaLanguageHost",
                 Dock = DockStyle.Fill,
                 Margin = new Padding(4, 0, 0, 0)
             };
-            search.Controls.Add(languageHost, 6, 0);
-            top.Controls.Add(search);
+            topLayout.Controls.Add(languageHost, 6, 0);
+            top.Controls.Add(topLayout);
             Controls.Add(top);
 
             _connections = new ListView
@@ -138,18 +138,18 @@ namespace PelmeVia.Remote
             _connections.GridLines = false;
             top.BackColor = Color.FromArgb(239, 245, 250);
 
-            var stateBar = new Panel { Dock = DockStyle.Bottom, Height = 36, BackColor = Color.FromArgb(239, 245, 250), Padding = new Padding(10, 3, 10, 3) };
-            Button stateBackup = Ui.Button("Резервная копия…", 10, 3, 160, CreateBackup);
-            Button stateRestore = Ui.Button("Восстановить…", 180, 3, 140, RestoreBackup);
-            stateBar.Controls.Add(stateBackup);
-            stateBar.Controls.Add(stateRestore);
-            stateBar.Controls.Add(new Label
+            var bottomBar = new Panel { Dock = DockStyle.Bottom, Height = 36, BackColor = Color.FromArgb(239, 245, 250), Padding = new Padding(10, 3, 10, 3) };
+            Button backupButton = Ui.Button("Резервная копия…", 10, 3, 160, CreateBackup);
+            Button restoreButton = Ui.Button("Восстановить…", 180, 3, 140, RestoreBackup);
+            bottomBar.Controls.Add(backupButton);
+            bottomBar.Controls.Add(restoreButton);
+            bottomBar.Controls.Add(new Label
             {
                 Text = "Автокопии: последние 10 • Data\\Backups",
                 Left = 335, Top = 9, AutoSize = true,
                 ForeColor = Color.FromArgb(45, 75, 100)
             });
-            Controls.Add(stateBar);
+            Controls.Add(bottomBar);
 
             // Posted, because DisplayIndex values are not yet final while ColumnReordered is being
             // raised.
@@ -187,7 +187,7 @@ namespace PelmeVia.Remote
             Controls.Add(actions);
 
             foreach (Button button in actions.Controls.OfType<Button>().Concat(
-                stateBar.Controls.OfType<Button>()))
+                bottomBar.Controls.OfType<Button>()))
             {
                 button.FlatStyle = FlatStyle.Flat;
                 button.FlatAppearance.BorderColor = Color.FromArgb(155, 181, 201);
@@ -249,10 +249,10 @@ namespace PelmeVia.Remote
             settingsButton.FlatAppearance.BorderColor = Color.FromArgb(155, 181, 201);
             settingsButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(220, 239, 247);
             settingsButton.Click += ShowRdpSettings;
-            settingsButton.Left = stateBar.ClientSize.Width - settingsButton.Width - 10;
+            settingsButton.Left = bottomBar.ClientSize.Width - settingsButton.Width - 10;
             settingsButton.Top = 3;
             settingsButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            stateBar.Controls.Add(settingsButton);
+            bottomBar.Controls.Add(settingsButton);
             strip.Items.Add(_status);
             var diagnostics = new ToolStripButton("Диагностика");
             diagnostics.Click += SaveDiagnosticReport;
@@ -306,7 +306,7 @@ namespace PelmeVia.Remote
             // connection ids are unique, because ToDictionary throws on a duplicate id.
             Shown += delegate
             {
-                var migrated = _document.Connections.ToDictionary(
+                var previous = _document.Connections.ToDictionary(
                     c => c.Id, c => c.Credentials);
                 try
                 {
@@ -315,7 +315,7 @@ namespace PelmeVia.Remote
                         if (!Save(true))
                         {
                             foreach (var connection in _document.Connections)
-                                connection.Credentials = migrated[connection.Id];
+                                connection.Credentials = previous[connection.Id];
                         }
                         RefreshList();
                     }
@@ -1506,13 +1506,13 @@ namespace PelmeVia.Remote
         /// </summary>
         private void ChangePassword(object sender, EventArgs e)
         {
-            using (PasswordDialog authenticate = PasswordDialog.Unlock())
+            using (PasswordDialog authentication = PasswordDialog.Unlock())
             {
-                if (authenticate.ShowDialog(this) != DialogResult.OK) return;
+                if (authentication.ShowDialog(this) != DialogResult.OK) return;
                 try
                 {
                     bool usedBackup;
-                    _store.Load(authenticate.PasswordValue, out usedBackup);
+                    _store.Load(authentication.PasswordValue, out usedBackup);
                 }
                 catch (Exception ex)
                 {
@@ -1652,14 +1652,14 @@ namespace PelmeVia.Remote
             PersistLayout();
             // Read before _autoLockPending is cleared. It tells a lock resumed from the deferred
             // state, which first has to bring a minimized window back, apart from a direct lock.
-            bool applicationInactive = _autoLockPending;
+            bool automatic = _autoLockPending;
             _locking = true;
             _lockTimer.Stop();
             _autoLockPending = false;
             _deferredUnlockScheduled = false;
             _masterPassword = null;
             _connections.Visible = false;
-            if (applicationInactive)
+            if (automatic)
             {
                 if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
                 if (!Visible) Show();
@@ -1749,14 +1749,14 @@ namespace PelmeVia.Remote
             ShowInTaskbar = true;
             BringToFront();
             Activate();
-            Form passwordDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(
+            Form ownedForm = Application.OpenForms.Cast<Form>().FirstOrDefault(
                 form => form.Owner == this && !form.IsDisposed);
-            if (passwordDialog != null)
+            if (ownedForm != null)
             {
-                passwordDialog.WindowState = FormWindowState.Normal;
-                passwordDialog.Show();
-                passwordDialog.BringToFront();
-                passwordDialog.Activate();
+                ownedForm.WindowState = FormWindowState.Normal;
+                ownedForm.Show();
+                ownedForm.BringToFront();
+                ownedForm.Activate();
             }
             _trayIcon.Visible = false;
             ResumeDeferredAutoLock();

@@ -23,7 +23,7 @@ namespace PelmeVia.Remote
 		{
 			_minimumLength = minimumLength;
 			base.Text = title;
-			// The form is 45 pixels taller when the repeat box is present; num below moves the
+			// The form is 45 pixels taller when the repeat box is present; top below moves the
 			// buttons by the same amount.
 			base.ClientSize = new Size(430, repeat ? 190 : 145);
 			base.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -32,7 +32,7 @@ namespace PelmeVia.Remote
 			Ui.EnableMinimizeWithOwner(this);
 			base.Font = new Font("Segoe UI", 9f);
 			Ui.ApplyWindowIcon(this);
-			Label value = new Label
+			Label text = new Label
 			{
 				Text = prompt,
 				Left = 18,
@@ -40,7 +40,7 @@ namespace PelmeVia.Remote
 				Width = 394,
 				Height = 38
 			};
-			base.Controls.Add(value);
+			base.Controls.Add(text);
 			base.Controls.Add(Ui.Label("Пароль:", 18, 62, 100));
 			_password = new TextBox
 			{
@@ -51,7 +51,7 @@ namespace PelmeVia.Remote
 			};
 			base.Controls.Add(_password);
 			// Top of the button row: 140 with the repeat box, 95 without.
-			int num;
+			int top;
 			if (repeat)
 			{
 				base.Controls.Add(Ui.Label("Повтор:", 18, 97, 100));
@@ -63,17 +63,17 @@ namespace PelmeVia.Remote
 					UseSystemPasswordChar = true
 				};
 				base.Controls.Add(_repeat);
-				num = 140;
+				top = 140;
 			}
 			else
 			{
-				num = 95;
+				top = 95;
 			}
 			CheckBox show = new CheckBox
 			{
 				Text = "Показать",
 				Left = 18,
-				Top = num + 4,
+				Top = top + 4,
 				Width = 90
 			};
 			show.CheckedChanged += delegate
@@ -87,15 +87,15 @@ namespace PelmeVia.Remote
 				}
 			};
 			base.Controls.Add(show);
-			Button button = Ui.Button("OK", 242, num, 80, OnOk);
-			Button button2 = Ui.Button("Отмена", 332, num, 80, delegate
+			Button ok = Ui.Button("OK", 242, top, 80, OnOk);
+			Button cancel = Ui.Button("Отмена", 332, top, 80, delegate
 			{
 				base.DialogResult = DialogResult.Cancel;
 			});
-			base.Controls.Add(button);
-			base.Controls.Add(button2);
-			base.AcceptButton = button;
-			base.CancelButton = button2;
+			base.Controls.Add(ok);
+			base.Controls.Add(cancel);
+			base.AcceptButton = ok;
+			base.CancelButton = cancel;
 			base.Shown += delegate
 			{
 				_password.Focus();

@@ -58,9 +58,8 @@ namespace PelmeVia.Remote
         public static string PublicInformation(ConnectionEntry connection)
         {
             if (connection == null) return string.Empty;
-            string newline = Environment.NewLine;
             return string.Join(
-                newline,
+                Environment.NewLine,
                 new[]
                 {
                     string.IsNullOrWhiteSpace(connection.Organisation) ? null : "Организация: " + connection.Organisation.Trim(),
@@ -123,13 +122,13 @@ namespace PelmeVia.Remote
             copy.IsFavorite = false;
             copy.Name = name.Trim();
             copy.Credentials.Clear();
-            foreach (CredentialProfile source_credential in sourceCredentials)
+            foreach (CredentialProfile sourceCredential in sourceCredentials)
             {
-                if (source_credential == null)
+                if (sourceCredential == null)
                     throw new InvalidOperationException("Не задан профиль пользователя.");
                 // Each credential gets a new id and is made permanent, so the copy shares no
                 // credential ids with the source vault.
-                CredentialProfile credential = source_credential.Clone(true);
+                CredentialProfile credential = sourceCredential.Clone(true);
                 credential.Id = Guid.NewGuid().ToString("N");
                 credential.IsTemporary = false;
                 copy.Credentials.Add(credential);
@@ -360,17 +359,17 @@ namespace PelmeVia.Remote
                 byte[] result = new byte[(int)entry.Length];
                 try
                 {
-                    using (Stream value = entry.Open())
+                    using (Stream stream = entry.Open())
                     {
                         int offset = 0;
                         while (offset < result.Length)
                         {
-                            int read = value.Read(result, offset, result.Length - offset);
+                            int read = stream.Read(result, offset, result.Length - offset);
                             if (read == 0) throw new InvalidDataException("Файл профиля в ZIP повреждён.");
                             offset += read;
                         }
                         // The entry must hold no more bytes than it declared.
-                        if (value.ReadByte() != -1) throw new InvalidDataException("Размер профиля в ZIP некорректен.");
+                        if (stream.ReadByte() != -1) throw new InvalidDataException("Размер профиля в ZIP некорректен.");
                     }
                     return result;
                 }

@@ -25,7 +25,7 @@ namespace PelmeVia.Remote
             bool createdNew;
             // The mutex is per session (Local\), so another user on the same machine can run their
             // own instance.
-            using (Mutex instanceMutex = new Mutex(true, @"Local\PelmeVia.Remote.Application.v1", out createdNew))
+            using (Mutex instanceMutex = new Mutex(true, AppInfo.MutexName, out createdNew))
             {
                 if (!createdNew)
                 {

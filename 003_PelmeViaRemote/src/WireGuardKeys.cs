@@ -37,7 +37,7 @@ namespace PelmeVia.Remote
         public static string PublicFromPrivate(string privateKey)
         {
             byte[] privateBytes = Convert.FromBase64String(privateKey ?? string.Empty);
-            if (privateBytes.Length != 32) throw new InvalidOperationException("Некорректный закрытый ключ WireGuard.");
+            if (privateBytes.Length != X25519PrivateKeyParameters.KeySize) throw new InvalidOperationException("Некорректный закрытый ключ WireGuard.");
             try
             {
                 byte[] publicBytes = new X25519PrivateKeyParameters(privateBytes, 0).GeneratePublicKey().GetEncoded();

@@ -220,15 +220,15 @@ namespace PelmeVia.Remote
         {
             try
             {
-                var startInfo = new System.Diagnostics.ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = executable,
                     Arguments = arguments,
                     UseShellExecute = true,
                     Verb = "runas",
-                    WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
+                    WindowStyle = ProcessWindowStyle.Hidden
                 };
-                using (var process = System.Diagnostics.Process.Start(startInfo))
+                using (var process = Process.Start(startInfo))
                 {
                     process.WaitForExit();
                     if (process.ExitCode != 0) throw new InvalidOperationException("WireGuard завершил операцию с кодом " + process.ExitCode + ".");
@@ -263,7 +263,7 @@ namespace PelmeVia.Remote
         /// </summary>
         private static void WaitForStatus(string tunnelName, bool shouldExistAndRun, int timeoutMilliseconds)
         {
-            var started = System.Diagnostics.Stopwatch.StartNew();
+            var started = Stopwatch.StartNew();
             while (started.ElapsedMilliseconds < timeoutMilliseconds)
             {
                 ServiceControllerStatus? status = ServiceStatus(tunnelName);

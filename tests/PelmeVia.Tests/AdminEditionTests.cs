@@ -109,7 +109,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job15_FirstRunUnlockAndPasswordChange()
+        public void FirstRunUnlockAndPasswordChange()
         {
             Assert.EndsWith(Path.Combine("Data", "PelmeViaRemote.vault"), new VaultStore().PathName);
             VaultStore store = Store();
@@ -127,7 +127,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job16_ChildProfileSharesTheParentsCredentials()
+        public void ChildProfileSharesTheParentsCredentials()
         {
             var document = new VaultDocument();
             ConnectionEntry parent = Connection("Office", "admin");
@@ -162,7 +162,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public async Task Job17_TunnelRouteWithoutWireGuardStopsBeforeTheLaunch()
+        public async Task TunnelRouteWithoutWireGuardStopsBeforeTheLaunch()
         {
             var document = new VaultDocument();
             ConnectionEntry connection = Connection("Office", "admin");
@@ -181,7 +181,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job18_PackagesLeaveSecretsOutOrCarryOnlyTheRecipientsCopy()
+        public void PackagesLeaveSecretsOutOrCarryOnlyTheRecipientsCopy()
         {
             ConnectionEntry source = Connection("Office", "admin", "ivan");
             WireGuardProfile tunnel = Tunnel("VPN", "10.20.0.0/16");
@@ -268,7 +268,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job20_TunnelManagerCreatesAssignsAndUndoesAFailedSave()
+        public void TunnelManagerCreatesAssignsAndUndoesAFailedSave()
         {
             var document = new VaultDocument();
             document.Connections.Add(Connection("Office", "admin"));
@@ -375,7 +375,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void Job21_ColumnOrderIncludingSessionAndWidthsSurviveARestart()
+        public void ColumnOrderIncludingSessionAndWidthsSurviveARestart()
         {
             var document = new VaultDocument();
             document.Connections.Add(Connection("Office", "admin"));

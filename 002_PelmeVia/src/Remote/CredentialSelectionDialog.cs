@@ -89,7 +89,7 @@ namespace PelmeVia.Remote
             Controls.Add(_profiles);
             _adminSessionEnabled = connection.Options != null && connection.Options.AdminSession;
             _portKnockingEnabled = connection.PortKnocking != null && connection.PortKnocking.Enabled;
-            Controls.Add(Ui.Button("Временные данные…", 20, 105 + userLineShift, 145, TemporaryCredential));
+            Controls.Add(Ui.Button("Временные данные…", 20, 105 + userLineShift, 145, ManageTemporaryCredentials));
             Button connect = Ui.Button("Подключиться", 270, 105 + userLineShift, 100, OnConnect);
             Button cancel = Ui.Button("Отмена", 380, 105 + userLineShift, 95, (_, __) => DialogResult = DialogResult.Cancel);
             Controls.AddRange(new Control[] { connect, cancel });
@@ -118,7 +118,7 @@ namespace PelmeVia.Remote
             }
         }
 
-        private void TemporaryCredential(object sender, EventArgs e)
+        private void ManageTemporaryCredentials(object sender, EventArgs e)
         {
             // Captured before the nested dialog opens, so that a cancel there keeps the user's
             // earlier choice.

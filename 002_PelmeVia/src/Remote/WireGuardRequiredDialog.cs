@@ -22,13 +22,13 @@ namespace PelmeVia.Remote
    MaximizeBox=false;Font=new System.Drawing.Font("Segoe UI",9);Ui.ApplyWindowIcon(this);
    // The tunnel is configured by this program; WireGuard only has to be installed.
    Controls.Add(new Label{Text="Для подключения через туннель установи официальный WireGuard for Windows. После установки перезапусти PelmeVia Remote. Настраивать туннель в программе WireGuard не требуется.",Left=20,Top=18,Width=520,Height=58});
-   var link=new LinkLabel{Text="https://www.wireguard.com/install/",Left=20,Top=84,Width=520,Height=24,TabStop=true};link.LinkClicked+=OpenOfficialSite;Controls.Add(link);
+   var link=new LinkLabel{Text=WireGuardService.OfficialDownloadUrl,Left=20,Top=84,Width=520,Height=24,TabStop=true};link.LinkClicked+=OpenOfficialSite;Controls.Add(link);
    Controls.Add(Ui.Button("Открыть официальный сайт",280,135,170,OpenOfficialSite));var close=Ui.Button("Закрыть",460,135,80,(sender,e)=>DialogResult=DialogResult.Cancel);Controls.Add(close);CancelButton=close;
   }
   private void OpenOfficialSite(object sender,EventArgs e)
   {
    // UseShellExecute makes the default browser open the address.
-   try{Process.Start(new ProcessStartInfo{FileName="https://www.wireguard.com/install/",UseShellExecute=true});}
+   try{Process.Start(new ProcessStartInfo{FileName=WireGuardService.OfficialDownloadUrl,UseShellExecute=true});}
    catch(Exception ex){Ui.Error(this,ex);}
   }
   /// <summary>
